@@ -187,6 +187,38 @@ namespace BreathingWalls
         internal bool IsUsable(int c) => doorways[c] != null && tileA[c] >= 0 && tileB[c] >= 0 && tileA[c] != tileB[c];
         internal bool IsSealed(int c) => sealedShut[c];
 
+        //
+        // Seals or opens one doorway, raising or lowering its wall. Net calls this on the host and
+        // on every client, so each keeps the same walls.
+        //
+        internal void SetSealed(int c, bool sealedShut)
+        {
+            // A change to the state it already has would raise a second wall or lower none.
+            if (this.sealedShut[c] == sealedShut)
+            {
+                return;
+            }
+            this.sealedShut[c] = sealedShut;
+            if (sealedShut)
+            {
+                sealedCount++;
+                walls[c] = Wall.Raise(doorways[c]);
+                return;
+            }
+            sealedCount--;
+            // The wall removes itself once it has settled back into the floor.
+            if (walls[c] != null)
+            {
+                walls[c].Lower();
+            }
+            walls[c] = null;
+        }
+
+        /// <summary>
+        /// The collider of the wall standing at c, or null when none stands there.
+        /// </summary>
+        internal Collider WallCollider(int c) => walls[c] != null ? walls[c].Collider : null;
+
         internal void Measure(int c, out Vector3 center, out Vector3 size, out Quaternion rotation)
         {
             Wall.Measure(doorways[c], out center, out size, out rotation);
