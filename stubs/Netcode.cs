@@ -17,7 +17,6 @@ namespace Unity.Collections
     public enum Allocator
     {
         Temp,
-        Persistent,
     }
 }
 
@@ -25,8 +24,6 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery
     {
-        Unreliable,
-        Reliable,
         ReliableSequenced,
     }
 
@@ -270,8 +267,6 @@ namespace Unity.Netcode
             buffer = new MemoryStream();
             capacity = size;
         }
-
-        public int Length => (int)buffer.Length;
 
         public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)
         {

@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Scene = new List<GameObject>();
         static readonly List<(Object target, float at)> destroys = new List<(Object, float)>();
-        static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>
@@ -32,8 +31,9 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                if (started.Add(behaviour))
+                if (!behaviour.started)
                 {
+                    behaviour.started = true;
                     Send(behaviour, "Start");
                 }
                 if (behaviour != null)
@@ -58,7 +58,6 @@ namespace UnityEngine
                 Object.DestroyImmediate(go);
             }
             destroys.Clear();
-            started.Clear();
         }
 
         internal static void Later(Object target, float delay) => destroys.Add((target, Time.time + delay));
@@ -261,6 +260,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
+        internal bool started;
     }
 
     public class Transform : Component
@@ -562,7 +562,6 @@ namespace UnityEngine
 
     public enum QueryTriggerInteraction
     {
-        UseGlobal,
         Ignore,
         Collide,
     }
@@ -725,7 +724,6 @@ namespace UnityEngine
     public enum AudioRolloffMode
     {
         Logarithmic,
-        Linear,
     }
 
     public class AudioSource : Behaviour
@@ -759,7 +757,6 @@ namespace UnityEngine
 
     public enum AudioReverbPreset
     {
-        Off,
         StoneCorridor,
     }
 
@@ -785,7 +782,6 @@ namespace UnityEngine.AI
 {
     public enum NavMeshObstacleShape
     {
-        Capsule,
         Box,
     }
 

@@ -33,11 +33,7 @@ namespace Tests
         [Fact]
         public void Shift_SealsOnlyDoorwaysOutOfSightFarFromTheCrewAndEmpty_UpToTheCap()
         {
-            Plugin.FirstShiftDelay.Value = 0.1f;
-            Plugin.ShiftIntervalMin.Value = 5f;
-            Plugin.ShiftIntervalMax.Value = 5f;
-            Plugin.HideDistance.Value = 12f;
-            Plugin.MaxSealedFraction.Value = 0.25f;
+            ShiftEveryFiveSeconds(12f, 0.25f);
             Lobby lobby = Land();
             // Alice in the middle room looks east, at doorway 7 and, farther, 4 and 9; 3, 5, 7 and
             // 8 are within HideDistance. Bob, outside, stands in doorway 0.
@@ -57,11 +53,7 @@ namespace Tests
         [Fact]
         public void Shift_NeverCutsAPlayerOffFromTheExits_AndReopensSealedDoorways()
         {
-            Plugin.FirstShiftDelay.Value = 0.1f;
-            Plugin.ShiftIntervalMin.Value = 5f;
-            Plugin.ShiftIntervalMax.Value = 5f;
-            Plugin.HideDistance.Value = 5f;
-            Plugin.MaxSealedFraction.Value = 1f;
+            ShiftEveryFiveSeconds(5f, 1f);
             Plugin.WallsPerShift.Value = 12;
             Lobby lobby = Land();
             // Room 6 has only doorway 6 to the exit while the big door on 10 is shut.
@@ -103,6 +95,18 @@ namespace Tests
             Maze maze = Maze.Current;
             Run(lobby, 2f);
             Assert.Equal(new[] { 0 }, Enumerable.Range(0, maze.ConnectionCount).Where(maze.IsSealed));
+        }
+
+        /// <summary>
+        /// The first shift comes a few frames after landing, once the test has placed its players.
+        /// </summary>
+        static void ShiftEveryFiveSeconds(float hideDistance, float maxSealedFraction)
+        {
+            Plugin.FirstShiftDelay.Value = 0.1f;
+            Plugin.ShiftIntervalMin.Value = 5f;
+            Plugin.ShiftIntervalMax.Value = 5f;
+            Plugin.HideDistance.Value = hideDistance;
+            Plugin.MaxSealedFraction.Value = maxSealedFraction;
         }
 
         [Fact]

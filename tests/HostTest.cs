@@ -20,13 +20,18 @@ namespace Tests
     //
     public abstract class HostTest : IDisposable
     {
-        protected static readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), "BreathingWalls.Tests." + Environment.ProcessId);
+        protected static readonly string ConfigFolder = Path.Combine(AppContext.BaseDirectory, "config");
         protected static readonly string LoadLog;
         static readonly TextWriter Standard = Console.Out;
         readonly StringWriter output = new StringWriter();
 
         static HostTest()
         {
+            // Each run starts as a first install, with no cfg file.
+            if (Directory.Exists(ConfigFolder))
+            {
+                Directory.Delete(ConfigFolder, true);
+            }
             StringWriter log = new StringWriter();
             Console.SetOut(log);
             Lobby.LoadPlugin(ConfigFolder);

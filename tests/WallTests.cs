@@ -20,7 +20,6 @@ namespace Tests
             Assert.Equal((2.3f, 3.2f, 0.4f), (box.size.x, box.size.y, box.size.z));
             Assert.True(box.GetComponent<NavMeshObstacle>().carving);
             MeshRenderer slab = box.GetComponentsInChildren<MeshRenderer>().Single();
-            Assert.Equal("Concrete", slab.sharedMaterial.name);
             Assert.Equal(-3.2f, slab.transform.localPosition.y, 3);
 
             // Up within its stagger and rise; then it swells and sounds its breath.
@@ -48,17 +47,24 @@ namespace Tests
         }
 
         [Fact]
-        public void Wall_IsFacedWithTheFallback_WhenItsTileHasNoWallMaterial()
+        public void Wall_IsFacedWithItsTilesLargestWallMaterial_ElseTheFallback()
         {
-            Lobby lobby = Land();
+            Land();
             Maze maze = Maze.Current;
-            Object.FindObjectsOfType<MeshRenderer>().First(wall => wall.name == "Wall" && wall.transform.parent.name == "Room 1").enabled = false;
-            // Doorway 2's first side stands in room 1.
+            // Doorway 2's first side stands in room 1, which gets a smaller wall of another
+            // material; doorway 5's stands in room 3, whose wall is hidden.
+            MeshRenderer trim = new GameObject("Wall trim").AddComponent<MeshRenderer>();
+            trim.sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Trim" };
+            trim.transform.SetParent(Object.FindObjectsOfType<Transform>().First(room => room.name == "Room 1"), false);
+            Object.FindObjectsOfType<MeshRenderer>().First(wall => wall.name == "Wall" && wall.transform.parent.name == "Room 3").enabled = false;
             Net.BroadcastWall(maze, 2, true);
-            Material faced = maze.WallCollider(2).GetComponentsInChildren<MeshRenderer>().Single().sharedMaterial;
-            Assert.Equal("HDRP/Lit", faced.shader.name);
-            Assert.Equal(0.24f, faced.GetColor("_BaseColor").r);
+            Net.BroadcastWall(maze, 5, true);
+            Assert.Equal("Concrete", Faced(maze, 2).name);
+            Assert.Equal("HDRP/Lit", Faced(maze, 5).shader.name);
+            Assert.Equal(0.24f, Faced(maze, 5).GetColor("_BaseColor").r);
         }
+
+        static Material Faced(Maze maze, int c) => maze.WallCollider(c).GetComponentsInChildren<MeshRenderer>().Single().sharedMaterial;
 
         [Fact]
         public void Sounds_AreFourGrindsAndOneBreath_MuffledByDistanceAndGeometry_AtAClampedVolume()
