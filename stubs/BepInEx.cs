@@ -114,7 +114,7 @@ namespace BepInEx.Configuration
                     // A value that does not parse leaves the default.
                 }
             }
-            ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, description) { value = value };
+            ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, value, description);
             entries.Add(entry);
             Save();
             return entry;
@@ -161,10 +161,11 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T> : ConfigEntryBase
     {
         readonly ConfigFile file;
-        internal T value;
+        T value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
+        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, T value, string description)
         {
+            this.value = value;
             this.file = file;
             Section = section;
             Key = key;

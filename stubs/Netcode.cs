@@ -107,7 +107,6 @@ namespace Unity.Netcode
         {
             TcpClient client = new TcpClient(address, port);
             LocalClientId = new BinaryReader(client.GetStream()).ReadUInt64();
-            Port = port;
             Begin();
             Listen(ServerClientId, client, new BinaryWriter(client.GetStream()));
         }

@@ -315,13 +315,13 @@ namespace UnityEngine
         /// </summary>
         internal static Bounds Around(Vector3 center, Quaternion rotation, Vector3 size)
         {
-            Vector3 extents = Vector3.zero;
-            foreach (Vector3 axis in new[] { Vector3.right * size.x, Vector3.up * size.y, Vector3.forward * size.z })
+            Vector3 span = Vector3.zero;
+            foreach (Vector3 edge in new[] { Vector3.right * size.x, Vector3.up * size.y, Vector3.forward * size.z })
             {
-                Vector3 turned = rotation * axis;
-                extents += new Vector3(Math.Abs(turned.x), Math.Abs(turned.y), Math.Abs(turned.z));
+                Vector3 turned = rotation * edge;
+                span += new Vector3(Math.Abs(turned.x), Math.Abs(turned.y), Math.Abs(turned.z));
             }
-            return new Bounds(center, extents);
+            return new Bounds(center, span);
         }
     }
 
@@ -398,6 +398,8 @@ namespace UnityEngine
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
+
+        public float this[int index] => index == 0 ? x : index == 1 ? y : z;
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
@@ -596,9 +598,9 @@ namespace UnityEngine
                 float exit = 1f;
                 for (int axis = 0; axis < 3 && enter <= exit; axis++)
                 {
-                    float from = axis == 0 ? a.x : axis == 1 ? a.y : a.z;
-                    float delta = (axis == 0 ? b.x : axis == 1 ? b.y : b.z) - from;
-                    float extent = axis == 0 ? half.x : axis == 1 ? half.y : half.z;
+                    float from = a[axis];
+                    float delta = b[axis] - from;
+                    float extent = half[axis];
                     if (Math.Abs(delta) < 1e-7f)
                     {
                         exit = Math.Abs(from) <= extent ? exit : -1f;
