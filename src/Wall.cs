@@ -200,8 +200,9 @@ namespace BreathingWalls
             }
 
             float target = rising ? 1f : 0f;
-            // Exact comparison works because MoveTowards lands exactly on the target.
-            bool moving = progress != target;
+            // Exact comparison works because MoveTowards lands exactly on the target. A lowered
+            // wall is on the move until it is gone, even one lowered before it left the floor.
+            bool moving = progress != target || !rising;
 
             if (moving)
             {

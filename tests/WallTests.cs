@@ -41,9 +41,13 @@ namespace Tests
             lobby.Players[0].transform.position = new Vector3(20f, 0f, 0f);
             Net.BroadcastWall(maze, 3, false);
             Assert.False(breath.isPlaying);
+            // One far away is lowered before its stagger ran out and it began to rise.
+            Net.BroadcastWall(maze, 6, true);
+            Collider unrisen = maze.WallCollider(6);
+            Net.BroadcastWall(maze, 6, false);
             Run(lobby, 4.2f);
             Assert.Equal(1, Count("[HUD] Camera shake: Small"));
-            Assert.True(box == null);
+            Assert.True(box == null && unrisen == null);
         }
 
         [Fact]
