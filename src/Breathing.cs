@@ -141,30 +141,30 @@ namespace BreathingWalls
 
             // Mostly sealing, so the facility grows more closed as the crew drifts in. But not only
             // sealing: a facility that never gives anything back just walls the crew in.
-            int toSeal = maze.SealedCount == 0 ? 0
+            int toOpen = maze.SealedCount == 0 ? 0
                 : maze.SealedCount >= maxSealed ? wallsPerShift
                 : Random.Range((wallsPerShift + 1) / 2, wallsPerShift + 1);
-            // toSeal is how many sealed doorways the loop below opens. It is none while nothing is
+            // toOpen is how many sealed doorways the loop below opens. It is none while nothing is
             // sealed and wallsPerShift at the cap. Otherwise it is random: with wallsPerShift 4,
             // Random.Range(2, 5) gives 2 to 4.
-            List<int> sealed_ = new List<int>();
+            List<int> sealedDoorways = new List<int>();
             for (int c = 0; c < maze.ConnectionCount; c++)
             {
                 if (maze.IsSealed(c))
                 {
-                    sealed_.Add(c);
+                    sealedDoorways.Add(c);
                 }
             }
             // Shuffled so reopening draws from all sealed doorways, not the lowest indices first.
-            Shuffle(sealed_);
+            Shuffle(sealedDoorways);
             int done = 0;
-            foreach (int c in sealed_)
+            foreach (int c in sealedDoorways)
             {
-                if (done >= toSeal)
+                if (done >= toOpen)
                 {
                     break;
                 }
-                maze.Measure(c, out Vector3 center, out Vector3 size, out Quaternion rotation);
+                maze.Measure(c, out Vector3 center, out Vector3 size, out _);
                 // The wall's own collider is ignored so it cannot hide itself from the line of
                 // sight.
                 if (!AnyoneCanSee(center, size, maze.WallCollider(c)))
@@ -174,12 +174,12 @@ namespace BreathingWalls
                 }
             }
 
-            // toOpen is how many doorways this loop may seal. The loop also stops once SealedCount
+            // toSeal is how many doorways this loop may seal. The loop also stops once SealedCount
             // reaches maxSealed.
-            int toOpen = wallsPerShift;
+            int toSeal = wallsPerShift;
             foreach (int c in SealCandidates())
             {
-                if (toOpen <= 0 || maze.SealedCount >= maxSealed)
+                if (toSeal <= 0 || maze.SealedCount >= maxSealed)
                 {
                     break;
                 }
@@ -197,7 +197,7 @@ namespace BreathingWalls
                     continue;
                 }
                 Net.BroadcastWall(maze, c, true);
-                toOpen--;
+                toSeal--;
             }
         }
 
