@@ -63,9 +63,8 @@ namespace BreathingWalls
 
             // The grind rises and falls a few times as the stones shift against one another.
             float baseFrequency = Range(random, 34f, 52f);
-            // This range borrows the exhale constants, so the sway runs at 2.5–4.5 Hz. Changing
-            // the breath timing also changes the grind.
-            float swayFrequency = Range(random, ExhaleStart, ExhaleEnd);
+            // The sway runs at 2.5–4.5 Hz.
+            float swayFrequency = Range(random, 2.5f, 4.5f);
             float swayBeat = Range(random, 6f, 9.5f);
             double swayPhase = random.NextDouble() * TwoPi;
 
@@ -94,11 +93,11 @@ namespace BreathingWalls
 
                 // Bursts only sound on the rising half of each swell and are silent between them.
                 float swell = (float)(Math.Sin(TwoPi * swayFrequency * t + swayPhase) * Math.Sin(TwoPi * swayBeat * t));
-                float bursts = (mid - snap) * (float)Math.Max(0d, swell) * 0.55f;
+                float bursts = (mid - snap) * Math.Max(0f, swell) * 0.55f;
 
                 // A low tone as one stone lifts against another. Its pitch wanders, and the whole tone
                 // slides down over the grind.
-                double ringFrequency = baseFrequency * (1.15 - 0.3 * progress) * (1d + 0.03 * Math.Sin(4.39822971502571 * t));
+                double ringFrequency = baseFrequency * (1.15 - 0.3 * progress) * (1d + 0.03 * Math.Sin(TwoPi * 0.7 * t));
                 ringPhase += ringFrequency / SampleRate;
                 // The saw at twice the phase adds an octave above the sine.
                 float ring = (float)(Math.Sin(TwoPi * ringPhase) + 0.35 * Saw(ringPhase * 2d)) * 0.5f;
@@ -139,10 +138,10 @@ namespace BreathingWalls
 
             // One period exactly: looped samples must land back on the level they started at or the
             // cycle clicks every time it wraps.
-            int total = (int)(5.0 * SampleRate);
+            int total = (int)(BreathPeriod * SampleRate);
             float[] samples = new float[total];
 
-            double hiss = 0d;
+            double flutterPhase = 0d;
             float rumble = 0f;
             float width = 0f;
             float gust = 0f;
@@ -177,8 +176,8 @@ namespace BreathingWalls
                     float shape = (float)Math.Sin(Math.PI * Math.Pow(progress, 0.7));
 
                     // The flutter rate climbs from 55 Hz to 65 Hz across the exhale.
-                    hiss += (55f + 10f * progress) / SampleRate;
-                    float flutter = 0.6f + 0.4f * (float)Math.Sin(TwoPi * hiss);
+                    flutterPhase += (55f + 10f * progress) / SampleRate;
+                    float flutter = 0.6f + 0.4f * (float)Math.Sin(TwoPi * flutterPhase);
 
                     sample += (width - gust) * shape * flutter * 1.4f + gust * shape * 0.8f;
                 }
