@@ -124,10 +124,10 @@ namespace BreathingWalls
 
             // Enemies carve paths around obstructions rather than walking through, so they route
             // around it as if it were any other piece of the facility.
-            NavMeshObstacle navMesh = gameObject.AddComponent<NavMeshObstacle>();
-            navMesh.shape = NavMeshObstacleShape.Box;
-            navMesh.size = size;
-            navMesh.carving = true;
+            NavMeshObstacle obstacle = gameObject.AddComponent<NavMeshObstacle>();
+            obstacle.shape = NavMeshObstacleShape.Box;
+            obstacle.size = size;
+            obstacle.carving = true;
 
             GameObject slabObject = GameObject.CreatePrimitive(PrimitiveType.Cube);
             // Only the root's box collides, so the slab's swelling never changes what blocks.
@@ -316,14 +316,14 @@ namespace BreathingWalls
                         continue;
                     }
 
-                    Vector3 bounds = renderer.bounds.size;
+                    Vector3 dimensions = renderer.bounds.size;
                     // Larger horizontal extent times height: a 4 by 0.5 by 3 renderer scores 12. A
                     // renderer with zero score is never picked.
-                    float footprint = Mathf.Max(bounds.x, bounds.z) * bounds.y;
+                    float faceArea = Mathf.Max(dimensions.x, dimensions.z) * dimensions.y;
 
-                    if (footprint > bestScore)
+                    if (faceArea > bestScore)
                     {
-                        bestScore = footprint;
+                        bestScore = faceArea;
                         best = renderer.sharedMaterial;
                     }
                 }
